@@ -57,8 +57,8 @@ namespace saveModeSD410
         {
             byte[] resolutionMessage = new byte[11];
 
-            // Indexes 0 to 3 require widthStr to have at least four characters; each digit goes
-            // out as its ASCII character, not as a number.
+            // Main hands widthStr on as four digits (800 as "0800"); each digit goes out as its
+            // ASCII character, not as a number.
             byte errorLimitByte = Convert.ToByte(widthStr[0]);
             byte debounceByte = Convert.ToByte(widthStr[1]);
             byte debounceTimeHighByte = Convert.ToByte(widthStr[2]);
@@ -158,7 +158,7 @@ namespace saveModeSD410
                 Console.ReadKey();
                 return;
             }
-            saveModeInSD410(widthByte, comExpressMode);
+            saveModeInSD410(intWidthByte.ToString("D4"), comExpressMode);
         }
     }
 }
