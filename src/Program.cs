@@ -24,7 +24,7 @@ namespace saveModeSD410
         }
 
         /// <summary>
-        /// Exits with code 0, even when reached from an error path.
+        /// Closes the port and exits with code -1; it is reached only from error paths.
         /// </summary>
         public static void ExitCleanly()
         {
@@ -38,7 +38,7 @@ namespace saveModeSD410
             {
 
             }
-            Environment.Exit(0);
+            Environment.Exit(-1);
         }
 
         public static void ExitWithErrorMessage(String errorMessage, String messageBoxTitle)
@@ -120,15 +120,14 @@ namespace saveModeSD410
             /* Send save mode message while listening for response */
             try
             {
-                // Listening starts before the write so the reply is not missed. Any exception is
-                // swallowed, so the tool still exits normally.
+                // Listening starts before the write so the reply is not missed.
                 serialPort.StartListeningForPayload();
                 serialPort.WriteArrayToSerialPort(resolutionMessage);
                 serialPort.StopListeningForPayload();
             }
             catch (Exception)
             {
-
+                Program.ExitWithErrorMessage("Error when trying to send the save mode message on " + serialPortName, "Error Save Settings File");
             }
             return;
         }

@@ -106,7 +106,7 @@ namespace saveModeSD410.Tests
             {
                 Assert.Equal("Error when trying to open the Serial Port /tmp/ttyAdvantech", program.StandardOutput.ReadLine());
                 Assert.True(program.WaitForExit(10000));
-                Assert.Equal(0, program.ExitCode);
+                Assert.NotEqual(0, program.ExitCode);
             }
             finally
             {
