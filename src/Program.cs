@@ -59,18 +59,18 @@ namespace saveModeSD410
 
             // Main hands widthStr on as four digits (800 as "0800"); each digit goes out as its
             // ASCII character, not as a number.
-            byte errorLimitByte = Convert.ToByte(widthStr[0]);
-            byte debounceByte = Convert.ToByte(widthStr[1]);
-            byte debounceTimeHighByte = Convert.ToByte(widthStr[2]);
-            byte debounceTimeLowByte = Convert.ToByte(widthStr[3]);
+            byte widthThousandsByte = Convert.ToByte(widthStr[0]);
+            byte widthHundredsByte = Convert.ToByte(widthStr[1]);
+            byte widthTensByte = Convert.ToByte(widthStr[2]);
+            byte widthUnitsByte = Convert.ToByte(widthStr[3]);
 
             resolutionMessage[0] = Convert.ToByte('S');
             resolutionMessage[1] = Convert.ToByte('M');
             resolutionMessage[2] = Convert.ToByte('S');
-            resolutionMessage[3] = errorLimitByte;
-            resolutionMessage[4] = debounceByte;
-            resolutionMessage[5] = debounceTimeHighByte;
-            resolutionMessage[6] = debounceTimeLowByte;
+            resolutionMessage[3] = widthThousandsByte;
+            resolutionMessage[4] = widthHundredsByte;
+            resolutionMessage[5] = widthTensByte;
+            resolutionMessage[6] = widthUnitsByte;
             resolutionMessage[7] = Convert.ToByte('-');
             resolutionMessage[8] = Convert.ToByte('E');
             resolutionMessage[9] = Convert.ToByte('N');
