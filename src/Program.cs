@@ -95,7 +95,7 @@ namespace saveModeSD410
                 return;
             }
 
-            String serialPortNameTestFile = "save_log.txt";
+            String logFileName = "save_log.txt";
 
             /* Configure UART Communication */
             int baudRate = 115200;
@@ -109,7 +109,7 @@ namespace saveModeSD410
 
             serialPort = new AdokSerialPort.AdokSerialPort(serialPortName, baudRate, dataBits, parity, stopBits,
                                                     serialPortHandshake, readTimeout, writeTimeout, bytesToRead,
-                                                    serialPortNameTestFile);
+                                                    logFileName);
 
             /* Attempt to open Serial Port */
             if (!serialPort.StartUART())

@@ -12,19 +12,19 @@ namespace AdokSerialPort
     {
         private readonly SerialPort port;
         private readonly int bytesToRead;
-        private readonly String testFileName;
+        private readonly String logFileName;
         private Task<String> listening;
 
         public AdokSerialPort(String portName, int baudRate, int dataBits, Parity parity, StopBits stopBits,
                               Handshake handshake, int readTimeout, int writeTimeout, int bytesToRead,
-                              String testFileName)
+                              String logFileName)
         {
             port = new SerialPort(portName, baudRate, parity, dataBits, stopBits);
             port.Handshake = handshake;
             port.ReadTimeout = readTimeout;
             port.WriteTimeout = writeTimeout;
             this.bytesToRead = bytesToRead;
-            this.testFileName = testFileName;
+            this.logFileName = logFileName;
         }
 
         /// <summary>
@@ -73,11 +73,11 @@ namespace AdokSerialPort
         }
 
         /// <summary>
-        /// Waits for the background read, then appends what it received as one line of testFileName.
+        /// Waits for the background read, then appends what it received as one line of logFileName.
         /// </summary>
         public void StopListeningForPayload()
         {
-            File.AppendAllText(testFileName, listening.Result + Environment.NewLine);
+            File.AppendAllText(logFileName, listening.Result + Environment.NewLine);
         }
 
         public void Close()
