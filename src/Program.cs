@@ -140,12 +140,12 @@ namespace saveModeSD410
                 Console.ReadKey();
                 return;
             }
-            String widthByte = args[0];
+            String widthStr = args[0];
             String comExpressMode = args[1];
             // Throws on non-numeric text before any range check.
-            int intWidthByte = Convert.ToInt32(widthByte);
+            int width = Convert.ToInt32(widthStr);
             // Accepts widths from 400 to 1280 inclusive.
-            if(intWidthByte >1280 || intWidthByte < 400)
+            if(width >1280 || width < 400)
             {
                 Console.WriteLine("Error : width incompatible");
                 Console.ReadKey();
@@ -157,7 +157,7 @@ namespace saveModeSD410
                 Console.ReadKey();
                 return;
             }
-            saveModeInSD410(intWidthByte.ToString("D4"), comExpressMode);
+            saveModeInSD410(width.ToString("D4"), comExpressMode);
         }
     }
 }
