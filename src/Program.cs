@@ -116,7 +116,7 @@ namespace saveModeSD410
             {
                 Program.ExitWithErrorMessage("Error when trying to open the Serial Port " + serialPortName, "Error Save Settings File");
             }
-            System.Threading.Thread.Sleep(500); //Extra delay needed
+            Thread.Sleep(500); //Extra delay needed
             /* Send save mode message while listening for response */
             try
             {
